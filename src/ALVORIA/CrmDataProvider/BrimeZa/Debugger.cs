@@ -548,6 +548,16 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
             }
         }
 
+        private static string m_Extension = @"log";
+        /// <summary>
+        /// The extension of the log files, without its dot.  Default is log.
+        /// </summary>
+        public static string Extension
+        {
+            get { return m_Extension; }
+            set { m_Extension = value; }
+        }
+
         /// <summary> A property to assist with testing </summary>
         public static string StaticDebugFileName
         {

@@ -1,6 +1,9 @@
+using System;
+using System.Runtime.InteropServices;
 using ALVORIA.CrmDataProvider.BrimeZa;
 using System.Security.Principal;
 using Microsoft.Win32;
+using Microsoft.Xrm.Sdk;
 
 namespace ALVORIA.CrmDataProvider.NetworkIO
 {
@@ -24,4 +27,25 @@ namespace ALVORIA.CrmDataProvider.NetworkIO
         LOGON32_PROVIDER_WINNT40 = 2,
         LOGON32_PROVIDER_WINNT50 = 3
     }    
+
+    public static class NetworkSecurity
+    {
+        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Auto)]
+        private static extern bool LogonUser(string lpszUsername, string lpszDomain, string lpszPassword, int dwLogonType, int dwLogonProvider, out IntPtr phToken);
+
+        /// <summary>
+        /// Logs the user on and impersonates it; the caller undoes the returned context. A failed
+        /// logon is traced and gives null.
+        /// </summary>
+        public static WindowsImpersonationContext ImpersonateUser(string domain, string userName, string password, LogonType logonType, LogonProvider logonProvider, ITracingService trace)
+        {
+            IntPtr token;
+            if (!LogonUser(userName, domain, password, (int)logonType, (int)logonProvider, out token))
+            {
+                trace.Trace("Logon failed for " + domain + "\\" + userName + ", error " + Marshal.GetLastWin32Error());
+                return null;
+            }
+            return new WindowsIdentity(token).Impersonate();
+        }
+    }
 }
