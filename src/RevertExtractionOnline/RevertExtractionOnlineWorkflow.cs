@@ -331,7 +331,7 @@ namespace RevertExtractionOnline
                     if (ent != null)
                     {
                         ent.Attributes["documentbody"] = System.Convert.ToBase64String(clean.ToArray());
-                        ent.Attributes["filename"] = ent.Attributes["filename"].ToString().Substring(0, ent.Attributes["filename"].ToString().Length-4);
+                        ent.Attributes["filename"] = ent.Attributes["filename"].ToString().Substring(0, ent.Attributes["filename"].ToString().Length-7);
                         trace.Trace("File restored under name as: " + ent.Attributes["filename"]);
                         ent.Attributes["alvoria_backedupexternally"] = "false";
 
