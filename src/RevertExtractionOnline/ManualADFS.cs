@@ -13,7 +13,7 @@ namespace RevertExtractionOnline
     /// </summary>
     public class ManualADFS
     {
-        public const string office365STS = "https://login.microsoftonline.com/extSTS.srf";
+        public static string office365STS = "https://login.microsoftonline.com/extSTS.srf";
 
         ITracingService tracingService;
         public ManualADFS(ITracingService _tracingService)
@@ -101,7 +101,7 @@ namespace RevertExtractionOnline
             }
             if (null != this.tracingService)
                 this.tracingService.Trace("getToken  data=" + crais.Replace(inPassWord, "********"));
-            var request = CreateWebRequest("https://login.microsoftonline.com/extSTS.srf", "POST");
+            var request = CreateWebRequest(office365STS, "POST");
         request.ContentType = "application/soap+xml; charset=utf-8";
             if (null != this.tracingService)
                 this.tracingService.Trace("setting content we length" + crais.Length);
