@@ -128,33 +128,36 @@ namespace ALVORIA.Plugins
                     if (inIntermediateDebugger != null)
                     {
                         inIntermediateDebugger.Information("Number of settings returned: " + results.Entities.Count);
-                        // The value is checked only when a debugger is passed, so with a null
-                        // debugger the result is always false.
-                        if (results.Entities.Count == 1)
+                    }
+                    if (results.Entities.Count == 1)
+                    {
+                        try
                         {
-                            try
+                            // A missing or null alvoria_value throws here and is treated as
+                            // false.
+                            if (results.Entities[0].Attributes["alvoria_value"].ToString().ToLower() == "true")
                             {
-                                // A missing or null alvoria_value throws here and is treated as
-                                // false.
-                                if (results.Entities[0].Attributes["alvoria_value"].ToString().ToLower() == "true")
-                                {
-                                    returnvalue = true;
-                                }
+                                returnvalue = true;
                             }
-                            catch
+                        }
+                        catch
+                        {
+                            if (inIntermediateDebugger != null)
                             {
                                 inIntermediateDebugger.Information("Definition error between Excel and CRM");
-                                returnvalue = false;
                             }
+                            returnvalue = false;
                         }
                     }
                     if (!returnvalue)
                     {
                         ALVORIA.CrmDataProvider.BrimeZa.Debugger.DebuggingIsActive = false;
-                        // A disabled result also stops the passed debugger and turns debugging off
-                        // process-wide; with a null debugger this throws, is caught, and the
-                        // method returns true.
-                        inIntermediateDebugger.StopMemberDebugging(null);
+                        // A disabled result also stops the passed debugger, when there is one,
+                        // and turns debugging off process-wide.
+                        if (inIntermediateDebugger != null)
+                        {
+                            inIntermediateDebugger.StopMemberDebugging(null);
+                        }
                     }
                     else
                     {
