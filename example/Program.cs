@@ -158,19 +158,32 @@ namespace Example
         }
 
         /// <summary>
+        /// A CRM that holds one Enable_Logging setting of the settings group "BrimeZa Plugins" per
+        /// value.
+        /// </summary>
+        public static OrganizationService LoggingSettings(params string[] values)
+        {
+            var service = new OrganizationService();
+            var group = service.Create(new Entity("alvoria_settingsgroup") { ["alvoria_name"] = "BrimeZa Plugins" });
+            foreach (var value in values)
+            {
+                service.Create(new Entity("alvoria_globalsetting")
+                {
+                    ["alvoria_name"] = "Enable_Logging",
+                    ["alvoria_value"] = value,
+                    ["alvoria_settingsgroupid"] = new EntityReference("alvoria_settingsgroup", group)
+                });
+            }
+            return service;
+        }
+
+        /// <summary>
         /// Collects a plugin debugger's lines in the request's PluginData and, when the CRM's
         /// Enable_Logging setting is on, stores them as product log records, then prints them.
         /// </summary>
         public static void ProductLog(string enableLogging, IEnumerable<string> messages, TextWriter output)
         {
-            var service = new OrganizationService();
-            var group = service.Create(new Entity("alvoria_settingsgroup") { ["alvoria_name"] = "BrimeZa Plugins" });
-            service.Create(new Entity("alvoria_globalsetting")
-            {
-                ["alvoria_name"] = "Enable_Logging",
-                ["alvoria_value"] = enableLogging,
-                ["alvoria_settingsgroupid"] = new EntityReference("alvoria_settingsgroup", group)
-            });
+            var service = LoggingSettings(enableLogging);
             var pd = new PluginData(service);
             var userDebug = Debugger.PluginDebuggerNoSandbox(pd);
             userDebug.OnWriteLogLineExtension += (ref string line, IDebugDataExtensionBase data) => data.DebugMessage.AppendLine(line);

@@ -121,31 +121,15 @@ namespace RevertExtractionOnline.Tests
             Assert.Contains(",order 42 imported,", output.ToString());
         }
 
-        private static OrganizationService LoggingSettings(params string[] values)
-        {
-            var service = new OrganizationService();
-            var group = service.Create(new Entity("alvoria_settingsgroup") { ["alvoria_name"] = "BrimeZa Plugins" });
-            foreach (var value in values)
-            {
-                service.Create(new Entity("alvoria_globalsetting")
-                {
-                    ["alvoria_name"] = "Enable_Logging",
-                    ["alvoria_value"] = value,
-                    ["alvoria_settingsgroupid"] = new EntityReference("alvoria_settingsgroup", group)
-                });
-            }
-            return service;
-        }
-
         [Fact]
         public void ReadLogStatusIsTrueOnlyForExactlyOneTrueSetting()
         {
             var debugger = Debugger.UserDebuggerWithSpecificLogFile("status.log").StartMemberDebugging("Status", null);
 
-            Assert.True(General.ReadLogStatus(LoggingSettings("TRUE"), null));
-            Assert.False(General.ReadLogStatus(LoggingSettings("false"), null));
-            Assert.False(General.ReadLogStatus(LoggingSettings("false"), debugger));
-            Assert.False(General.ReadLogStatus(LoggingSettings("true", "true"), null));
+            Assert.True(General.ReadLogStatus(Program.LoggingSettings("TRUE"), null));
+            Assert.False(General.ReadLogStatus(Program.LoggingSettings("false"), null));
+            Assert.False(General.ReadLogStatus(Program.LoggingSettings("false"), debugger));
+            Assert.False(General.ReadLogStatus(Program.LoggingSettings("true", "true"), null));
         }
 
         [Fact]
