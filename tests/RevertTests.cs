@@ -3,11 +3,13 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
 using CrmPlatform;
 using DownloadBackup;
 using Example;
+using Microsoft.Win32;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using Xunit;
@@ -23,10 +25,12 @@ namespace RevertExtractionOnline.Tests
         private static readonly string Site = NewFolder();
         private static readonly int Port = FreePort();
         private static readonly string SignIn = "http://127.0.0.1:" + Port + "/extSTS.srf";
+        // Markup characters, which the token request must carry as text.
+        private const string SitePassword = "S3cret&<!>";
         private static readonly Lazy<bool> Services = new Lazy<bool>(() =>
         {
             DownloadBackupApp.Start(Share);
-            new SharePointOnline.SharePointServer(Port, Site, "alice@contoso.example", "S3cret!").Start();
+            new SharePointOnline.SharePointServer(Port, Site, "alice@contoso.example", SitePassword).Start();
             return true;
         });
 
@@ -53,6 +57,9 @@ namespace RevertExtractionOnline.Tests
             Directory.CreateDirectory(folder);
             return folder;
         }
+
+        [DllImport("libc")]
+        private static extern int chmod(string path, int mode);
 
         private static int FreePort()
         {
@@ -118,6 +125,14 @@ namespace RevertExtractionOnline.Tests
             Assert.Equal("signed", Body(restored));
             Assert.Contains("nobody: File has been retrieved locally.", trace.ToString());
             Assert.Equal(self, WindowsIdentity.GetCurrent().Name);
+
+            File.WriteAllText("docs/private.txt", "root only");
+            chmod("docs/private.txt", Convert.ToInt32("600", 8));
+            var unread = Revert("private.txt.solwrk", "http://docs/private.txt", @"MSOLocation=credentialsstring|WORKGROUP\nobody;spPassword|secret");
+
+            Assert.Equal("private.txt.solwrk", unread["filename"]);
+            Assert.Contains("UnauthorizedAccessException", trace.ToString());
+            Assert.Equal(self, WindowsIdentity.GetCurrent().Name);
         }
 
         [Fact]
@@ -140,10 +155,17 @@ namespace RevertExtractionOnline.Tests
             Directory.CreateDirectory(Path.Combine(Share, "archive"));
             File.WriteAllText(Path.Combine(Share, "archive", name), "from the share");
 
+            var requests = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ALVORIA CRM\BrimeZa Workflow\DownloadBackup");
+            var earlierRequests = requests.GetValueNames();
+
             var restored = Revert(name + ".solwrk", "http://archive/" + name);
+            var missing = Revert("missing.txt.solwrk", "http://archive/" + Guid.NewGuid().ToString("N") + ".txt");
 
             Assert.Equal(name, restored["filename"]);
             Assert.Equal("from the share", Body(restored));
+            Assert.Equal("missing.txt.solwrk", missing["filename"]);
+            Assert.Equal("true", missing["alvoria_backedupexternally"]);
+            Assert.Empty(requests.GetValueNames().Except(earlierRequests));
         }
 
         [Fact]
@@ -152,7 +174,7 @@ namespace RevertExtractionOnline.Tests
             ManualADFS.office365STS = SignIn;
             File.WriteAllText(Path.Combine(Site, "offer.txt"), "the offer");
 
-            var restored = Revert("offer.txt.solwrk", "sv:http://127.0.0.1:" + Port + "/offer.txt", MsoPassword("S3cret!"));
+            var restored = Revert("offer.txt.solwrk", "sv:http://127.0.0.1:" + Port + "/offer.txt", MsoPassword(SitePassword));
 
             Assert.Equal("offer.txt", restored["filename"]);
             Assert.Equal("the offer", Body(restored));
@@ -165,22 +187,25 @@ namespace RevertExtractionOnline.Tests
             ManualADFS.office365STS = "http://127.0.0.1:1/extSTS.srf";
             File.WriteAllText(Path.Combine(Site, "offer.txt"), "the offer");
 
-            var restored = Revert("offer.txt.solwrk", "ov:http://127.0.0.1:" + Port + "/offer.txt", MsoPassword("S3cret!"));
+            var restored = Revert("offer.txt.solwrk", "ov:http://127.0.0.1:" + Port + "/offer.txt", MsoPassword(SitePassword));
 
             Assert.Equal("the offer", Body(restored));
             Assert.DoesNotContain("downloaded file", trace.ToString());
         }
 
-        [Fact]
-        public void WrongPasswordLeavesTheAnnotationAsItWas()
+        [Theory]
+        [InlineData("wrong")]
+        [InlineData("")]
+        public void WrongPasswordLeavesTheAnnotationAsItWas(string password)
         {
             ManualADFS.office365STS = SignIn;
             File.WriteAllText(Path.Combine(Site, "offer.txt"), "the offer");
 
-            var restored = Revert("offer.txt.solwrk", "sv:http://127.0.0.1:" + Port + "/offer.txt", MsoPassword("wrong"));
+            var restored = Revert("offer.txt.solwrk", "sv:http://127.0.0.1:" + Port + "/offer.txt", MsoPassword(password));
 
             Assert.Equal("offer.txt.solwrk", restored["filename"]);
             Assert.Equal("true", restored["alvoria_backedupexternally"]);
+            Assert.Contains("starting HttpResponse", trace.ToString());
             Assert.Contains("(401) Unauthorized", trace.ToString());
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Net;
 using System.IO;
+using System.Security;
 using Microsoft.Xrm.Sdk;
 
 namespace RevertExtractionOnline
@@ -22,7 +23,7 @@ namespace RevertExtractionOnline
         }
         /// <summary>
         /// Builds the token request by plain string joining. The user name, password and relying
-        /// party go into the XML as they are, so the caller supplies values that fit there.
+        /// party are escaped for the XML, so markup characters in them stay text.
         /// </summary>
         private string CreateRequestEnvelope(string userName, string password, string relyingParty)
         {
@@ -44,8 +45,8 @@ namespace RevertExtractionOnline
                 </ps:AuthInfo>
                 <wsse:Security>
                   <wsse:UsernameToken wsu:Id=""user"">
-                    <wsse:Username>" + userName + @"</wsse:Username>
-                    <wsse:Password>" + password + @"</wsse:Password>
+                    <wsse:Username>" + SecurityElement.Escape(userName) + @"</wsse:Username>
+                    <wsse:Password>" + SecurityElement.Escape(password) + @"</wsse:Password>
                   </wsse:UsernameToken>
                 </wsse:Security>
               </s:Header>
@@ -54,7 +55,7 @@ namespace RevertExtractionOnline
                   <wst:RequestType>http://schemas.xmlsoap.org/ws/2005/02/trust/Issue</wst:RequestType>
                   <wsp:AppliesTo>
                     <wsa:EndpointReference>
-                      <wsa:Address>" + relyingParty + @"</wsa:Address>
+                      <wsa:Address>" + SecurityElement.Escape(relyingParty) + @"</wsa:Address>
                     </wsa:EndpointReference>
                   </wsp:AppliesTo>
                   <wsp:PolicyReference URI=""MBI_SSL""></wsp:PolicyReference>
@@ -100,7 +101,7 @@ namespace RevertExtractionOnline
                 crais = inAdfsEnvelope;
             }
             if (null != this.tracingService)
-                this.tracingService.Trace("getToken  data=" + crais.Replace(inPassWord, "********"));
+                this.tracingService.Trace("getToken  data=" + (string.IsNullOrEmpty(inPassWord) ? crais : crais.Replace(SecurityElement.Escape(inPassWord), "********")));
             var request = CreateWebRequest(office365STS, "POST");
         request.ContentType = "application/soap+xml; charset=utf-8";
             if (null != this.tracingService)
@@ -136,7 +137,7 @@ namespace RevertExtractionOnline
                     // This uses the charset the server declares. With no charset, the reader
                     // detects the encoding from a byte order mark and otherwise falls back to
                     // UTF-8.
-                    if (response.CharacterSet != null)
+                    if (!string.IsNullOrEmpty(response.CharacterSet))
                     {
                         enc = System.Text.Encoding.GetEncoding(response.CharacterSet);
 
@@ -166,9 +167,12 @@ namespace RevertExtractionOnline
                     if (null != this.tracingService)
                         this.tracingService.Trace("parsing response - response length = " + strResponse.Length);
 
-                    // The token starts a fixed 40 characters past the marker. If the marker is
-                    // missing, IndexOf gives -1, so the start becomes 39.
-                    var idxbinarySecurityToken = strResponse.IndexOf("@Id=\"Compact0")+40;
+                    // The token starts right after the 40-character opening tag of the binary
+                    // security token; a response without that tag has no token.
+                    var idxbinarySecurityToken = strResponse.IndexOf("<wsse:BinarySecurityToken Id=\"Compact0\">");
+                    if (idxbinarySecurityToken < 0)
+                        throw new InvalidOperationException("The sign-in response holds no binary security token.");
+                    idxbinarySecurityToken += 40;
                     // If the end marker is missing this is -1, the length below is negative, and
                     // Substring throws ArgumentOutOfRangeException.
                     var idxbinarySecurityTokenEnd = strResponse.IndexOf("<DesiredEncryptedData");
@@ -295,7 +299,8 @@ namespace RevertExtractionOnline
                 request.UserAgent = "Revert Extraction Online";
 
                 //Get the response stream
-                WebResponse response = request.GetResponse();
+                using (WebResponse response = request.GetResponse())
+                {
                 Stream stream = response.GetResponseStream();
                 Byte[] buffer = new Byte[1024];
                 MemoryStream memStream = new MemoryStream();
@@ -315,6 +320,7 @@ namespace RevertExtractionOnline
                 if (null != this.tracingService)
                     this.tracingService.Trace("downloaded file");
                 return memStream;
+                }
             }
             catch (Exception ex)
             {

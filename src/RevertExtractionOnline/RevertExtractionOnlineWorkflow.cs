@@ -135,6 +135,7 @@ namespace RevertExtractionOnline
             catch (Exception ex)
             {
                 trace.Trace(ex.ToString());
+                throw;
             }
         }
 
@@ -294,7 +295,8 @@ namespace RevertExtractionOnline
 							webRequest.Credentials = new NetworkCredential(spUserName, path);
 							webRequest.UserAgent = "(get)";
 
-							WebResponse serverResponse = webRequest.GetResponse();
+							using (WebResponse serverResponse = webRequest.GetResponse())
+							{
 							Stream receiveStream = serverResponse.GetResponseStream();
 							
 							Byte[] read = new Byte[1024];
@@ -308,6 +310,7 @@ namespace RevertExtractionOnline
 							receiveStream.Close();
 							memoryStream.Seek(0, SeekOrigin.Begin);
 							clean = memoryStream;
+							}
 							
 						}
 						catch (Exception faildown)
@@ -426,12 +429,16 @@ namespace RevertExtractionOnline
 
         string path = url.Substring(7).Trim(new char[] { '/', '\r', '\n' });
         trace.Trace("Searching file:"+path);
-            MemoryStream memoryStream = new MemoryStream();
+            // Stays null when no file is found, so the caller leaves the annotation as it is.
+            MemoryStream memoryStream = null;
+            try
+            {
             if (System.IO.File.Exists(path))
             {
                 using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read))
                 {
                     trace.Trace("File has been retrieved locally.");
+                    memoryStream = new MemoryStream();
                     Byte[] read = new Byte[fileStream.Length];
                     fileStream.Read(read, 0, (int)fileStream.Length);
 					memoryStream.Write(read,0, (int)fileStream.Length);
@@ -457,6 +464,9 @@ namespace RevertExtractionOnline
                         Thread.Sleep(1000);
                         value = key.GetValue(requestid, string.Empty).ToString().ToLower();
                     }
+                    // The request holds the user's credentials: it goes once it is answered or
+                    // the wait is over.
+                    key.DeleteValue(requestid, false);
                     if (value == "end")
                     {
                         trace.Trace("Document downloaded from local machine to: " + datafile);
@@ -465,6 +475,7 @@ namespace RevertExtractionOnline
                     using (FileStream fileStream = new FileStream(datafile, FileMode.Open, FileAccess.Read))
                     {
                         trace.Trace("File has been retrieved locally.");
+                        memoryStream = new MemoryStream();
                         Byte[] read = new Byte[fileStream.Length];
                         fileStream.Read(read, 0, (int)fileStream.Length);
 						memoryStream.Write(read,0, (int)fileStream.Length);
@@ -482,12 +493,15 @@ namespace RevertExtractionOnline
                     }
                 }
             }
-			
+            }
+            finally
+            {
 			if (wic != null)
             {
                 trace.Trace("Undoing impersonation");
                 wic.Undo();
 			}
+            }
 			
 			return memoryStream;
         }

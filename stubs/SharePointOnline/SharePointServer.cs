@@ -7,8 +7,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
-using System.Text.RegularExpressions;
+using System.Linq;
 using System.Threading;
+using System.Xml;
+using System.Xml.Linq;
 
 namespace SharePointOnline
 {
@@ -52,8 +54,16 @@ namespace SharePointOnline
             var path = request.Url.AbsolutePath;
             if (request.HttpMethod == "POST" && path == "/extSTS.srf")
             {
-                var user = Regex.Match(body, "<wsse:Username>(.*?)</wsse:Username>", RegexOptions.Singleline).Groups[1].Value;
-                var pass = Regex.Match(body, "<wsse:Password>(.*?)</wsse:Password>", RegexOptions.Singleline).Groups[1].Value;
+                string user = null, pass = null;
+                try
+                {
+                    var envelope = XDocument.Parse(body);
+                    user = (string)envelope.Descendants().FirstOrDefault(element => element.Name.LocalName == "Username");
+                    pass = (string)envelope.Descendants().FirstOrDefault(element => element.Name.LocalName == "Password");
+                }
+                catch (XmlException)
+                {
+                }
                 if (user != userName || pass != password)
                 {
                     Write(response, 500, "<S:Fault><S:Reason>Invalid user name or password</S:Reason></S:Fault>");
@@ -61,10 +71,10 @@ namespace SharePointOnline
                 }
                 var token = "t=" + Guid.NewGuid().ToString("N");
                 tokens.Add(token);
-                // The client takes the token from 40 characters past the Compact0 marker up to
+                // The client takes the token from right after the opening tag up to
                 // <DesiredEncryptedData.
-                Write(response, 200, "<S:Envelope><S:Body><wsse:BinarySecurityToken " + "@Id=\"Compact0\">".PadRight(40)
-                    + token + "<DesiredEncryptedData/></S:Body></S:Envelope>");
+                Write(response, 200, "<S:Envelope><S:Body><wsse:BinarySecurityToken Id=\"Compact0\">"
+                    + token + "<DesiredEncryptedData/></wsse:BinarySecurityToken></S:Body></S:Envelope>");
             }
             else if (request.HttpMethod == "POST" && path == "/_forms/default.aspx")
             {
