@@ -5,12 +5,14 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using ALVORIA.CrmDataProvider.BrimeZa;
 using ALVORIA.Plugins;
 using CrmPlatform;
 using Example;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
+using RevertExtractionOnline;
 using Xunit;
 
 namespace RevertExtractionOnline.Tests
@@ -47,7 +49,7 @@ namespace RevertExtractionOnline.Tests
             Debugger.DebugFolderLocation = folder;
             Debugger.DebuggingIsActive = true;
 
-            var debugger = Debugger.UserDebuggerWithSpecificLogFile("member.log").StartMemberDebugging("Run", null);
+            var debugger = Debugger.UserDebuggerWithSpecificLogFile("member.log").StartMemberDebugging("Run", "starting");
             debugger.Information("working");
             debugger.StopMemberDebugging();
 
@@ -55,7 +57,7 @@ namespace RevertExtractionOnline.Tests
             Assert.Matches("^member_" + Regex.Escape(Debugger.Identity) + @"_\d{6}\.log$", Path.GetFileName(file));
             var lines = File.ReadAllLines(file).Where(line => line.Length > 0).ToArray();
             Assert.Equal(new[] { "StartBlock__", "Information_", "EndBlock____" }, lines.Select(line => line.Split(',')[1]));
-            Assert.Equal("working", lines[1].Split(',')[3]);
+            Assert.Equal(new[] { "starting", "working" }, lines.Take(2).Select(line => line.Split(',')[3]));
         }
 
         [Fact]
@@ -80,9 +82,13 @@ namespace RevertExtractionOnline.Tests
         {
             var log = Path.Combine(RevertTests.NewFolder(), "service_root_101010.log");
             File.WriteAllText(log, "a line");
+            var expired = Path.Combine(Path.GetDirectoryName(log), "service_root_090909.zip");
+            File.WriteAllText(expired, string.Empty);
+            File.SetLastWriteTimeUtc(expired, DateTime.UtcNow.AddDays(-40));
 
             Assert.True(ZipFunctions.ZipLogFile(log));
             Assert.Equal("a line", Entry(Path.ChangeExtension(log, ".zip"), "service_root_101010.log"));
+            Assert.False(File.Exists(expired));
             Assert.False(ZipFunctions.ZipLogFile(log));
         }
 
@@ -119,6 +125,29 @@ namespace RevertExtractionOnline.Tests
             Assert.Contains("alvoria_name: Revert_Extraction_OnlinePlugin", output.ToString());
             Assert.Contains("alvoria_subject: ALVORIA.CrmDataProvider.BrimeZa.RevertExtractionOnline", output.ToString());
             Assert.Contains(",order 42 imported,", output.ToString());
+        }
+
+        [Fact]
+        public void RequestLoggerGoesWithItsRequest()
+        {
+            WeakReference request = null;
+            var oneLogger = false;
+            // On a thread of its own, so that no stack slot of this one still holds the request.
+            var thread = new Thread(() =>
+            {
+                var pd = new PluginData(new OrganizationService());
+                oneLogger = Debugger.PluginDebuggerNoSandbox(pd) == Debugger.PluginDebuggerNoSandbox(pd);
+                request = new WeakReference(pd);
+            });
+            thread.Start();
+            thread.Join();
+
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+
+            Assert.True(oneLogger);
+            Assert.False(request.IsAlive);
         }
 
         [Fact]

@@ -241,9 +241,13 @@ namespace ALVORIA.Plugins
                     ms.Position = 0;
                     using (GZipStream zip = new GZipStream(ms, CompressionMode.Decompress))
                     {
-                        // A single Read may return fewer bytes than requested, leaving trailing
-                        // zero bytes in the decoded text.
-                        zip.Read(buffer, 0, buffer.Length);
+                        // A single Read may return fewer bytes than requested, so reading goes on
+                        // until the buffer is full or the data ends.
+                        int offset = 0, count;
+                        while (offset < buffer.Length && (count = zip.Read(buffer, offset, buffer.Length - offset)) > 0)
+                        {
+                            offset += count;
+                        }
                     }
 
                     return Encoding.UTF8.GetString(buffer);

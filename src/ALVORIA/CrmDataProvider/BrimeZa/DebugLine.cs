@@ -67,9 +67,8 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
             dl.Attribute[eColumn.MessageType] = msgType.ToString().PadRight(12, '_');
             dl.Attribute[eColumn.MethodName] = methodName;
             dl.Attribute[eColumn.Message] = string.Empty;
-            // The bracket is opened but never closed, e.g. a thread named "Main" with ID 7 gives
-            // "Main [7"; an unnamed thread gives " [7".
-            dl.Attribute[eColumn.ThreadNameAndID] = System.Threading.Thread.CurrentThread.Name + @" [" + System.Threading.Thread.CurrentThread.ManagedThreadId.ToString();
+            // E.g. a thread named "Main" with ID 7 gives "Main [7]"; an unnamed thread gives " [7]".
+            dl.Attribute[eColumn.ThreadNameAndID] = System.Threading.Thread.CurrentThread.Name + @" [" + System.Threading.Thread.CurrentThread.ManagedThreadId.ToString() + @"]";
             dl.Attribute[eColumn.LegacyColumnInvokes] = @"dmInvokes";
             // Prefixing the method name keeps IDs from different methods apart even when the same
             // instance ID is reused.

@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Collections.Generic;
@@ -285,6 +286,11 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
         /// </summary>
         internal static Dictionary<string, UserDebug> userDebuggers
             = new Dictionary<string, UserDebug>();
+        /// <summary>
+        /// One UserDebug per request's extension data, held only as long as that data lives.
+        /// </summary>
+        private static ConditionalWeakTable<IDebugDataExtensionBase, UserDebug> requestDebuggers
+            = new ConditionalWeakTable<IDebugDataExtensionBase, UserDebug>();
         internal static UserDebug staticUserDebug 
             = new UserDebug(@"ExceptionWhileSandboxed");
 
@@ -567,17 +573,21 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
 
         public static void Debugger_OnLogObjectCollectorEvent(DebugLine msg)
         {
-            if (m_OnLogObjectCollectorEvent != null)
+            // Each raiser reads its field once, so a subscriber removed meanwhile on another
+            // thread can't leave a null to invoke.
+            WriteLogObject handler = m_OnLogObjectCollectorEvent;
+            if (handler != null)
             {
-                m_OnLogObjectCollectorEvent(msg);
+                handler(msg);
             }
         }
 
         public static void Debugger_OnLogObjectExtensionCollectorEvent(DebugLine msg, IDebugDataExtensionBase dbgExtensionData)
         {
-            if (m_OnLogObjectExtensionCollectorEvent != null)
+            WriteLogObjectExtension handler = m_OnLogObjectExtensionCollectorEvent;
+            if (handler != null)
             {
-                m_OnLogObjectExtensionCollectorEvent(msg, dbgExtensionData);
+                handler(msg, dbgExtensionData);
             }
         }
 
@@ -614,33 +624,37 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
 
         private static void RaiseStaticWriteLogObjectExtension(DebugLine msg, IDebugDataExtensionBase dbgExtensionData)
         {
-            if (m_OnStaticWriteLogObjectExtension != null)
+            WriteLogObjectExtension handler = m_OnStaticWriteLogObjectExtension;
+            if (handler != null)
             {
-                m_OnStaticWriteLogObjectExtension(msg, dbgExtensionData);
+                handler(msg, dbgExtensionData);
             }
         }
 
         private static void RaiseStaticWriteLogLineExtension(ref String msg, IDebugDataExtensionBase dbgExtensionData)
         {
-            if (m_OnStaticWriteLogLineExtension != null)
+            WriteLogLineExtension handler = m_OnStaticWriteLogLineExtension;
+            if (handler != null)
             {
-                m_OnStaticWriteLogLineExtension(ref msg, dbgExtensionData);
+                handler(ref msg, dbgExtensionData);
             }
         }
 
         private static void RaiseStaticWriteLogObject(DebugLine msg)
         {
-            if (m_OnStaticWriteLogObject != null)
+            WriteLogObject handler = m_OnStaticWriteLogObject;
+            if (handler != null)
             {
-                m_OnStaticWriteLogObject(msg);
+                handler(msg);
             }
         }
 
         private static void RaiseStaticWriteLogLine(ref String msg)
         {
-            if (m_OnStaticWriteLogLine != null)
+            WriteLogLine handler = m_OnStaticWriteLogLine;
+            if (handler != null)
             {
-                m_OnStaticWriteLogLine(ref msg);
+                handler(ref msg);
             }
         }
 
@@ -856,17 +870,18 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
         {
             lock (m_SyncRoot)
             {
-                // Keyed by the extension's LocalRequestID, so one request keeps one logger no
-                // matter how often this is called.
+                // Kept with the extension data, so one request keeps one logger no matter how
+                // often this is called, and the logger goes when the request does.
                 string identity = Identity+@"_"+inDebugExtensionBase.LocalRequestID.ToString();
-                if (!userDebuggers.ContainsKey(identity))
+                UserDebug udb;
+                if (!requestDebuggers.TryGetValue(inDebugExtensionBase, out udb))
                 {
-                    UserDebug udb = new UserDebug(string.Empty,inDebugExtensionBase);
+                    udb = new UserDebug(string.Empty,inDebugExtensionBase);
                     udb.SetIdentity(identity);
-                    userDebuggers.Add(identity, udb);
+                    requestDebuggers.Add(inDebugExtensionBase, udb);
                 }
 
-                return userDebuggers[identity];
+                return udb;
             }
         }
 

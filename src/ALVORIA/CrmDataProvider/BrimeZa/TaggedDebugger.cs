@@ -354,12 +354,11 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
             {
                 var dl = DebugLine.CreateLine(
                     Debugger.eMsgType.StartBlock,
-                    IndentLevel, instanceID, MethodName + ": " + inMessage, callingAssemblyName, ParentTag);
+                    IndentLevel, instanceID, MethodName, callingAssemblyName, ParentTag);
 
-                // The message passed to CreateLine is overwritten by the header, so inMessage
-                // never reaches the log. When a method name is given and there is no full stack
-                // trace, the header stays empty.
-                dl.Message = header_message;
+                // The message is the header followed by inMessage. When a method name is given
+                // and there is no full stack trace, the header is empty.
+                dl.Message = header_message + inMessage;
                 LogLine(dl);
             }
         }
@@ -468,8 +467,7 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
                             if (systemPropInfo != null && array_propinfo != null)
                             {
                                 // This loop follows ValidationErrors only while PropertyName or
-                                // ErrorMessage is non-null. If both are null, value never changes
-                                // and the loop does not end.
+                                // ErrorMessage is non-null, and ends when both are null.
                                 while (value != null)
                                 {
                                     dl = DebugLine.CreateLine(
@@ -501,6 +499,10 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
                                         dl.Message = exceptionInfo;
                                         LogLine(dl);
                                         value = array_propinfo.GetValue(value, null);
+                                    }
+                                    if (pn_value == null && av_value == null)
+                                    {
+                                        value = null;
                                     }
                                 }
                             }
@@ -971,11 +973,16 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
                         // UTF8Encoding(true) only controls the preamble, and GetBytes never emits
                         // a BOM, so no byte-order mark is written.
                         var info = new UTF8Encoding(true).GetBytes("\r\n" + dbg_message1);
-                        fs.Write(info, 0, info.Length);
-                        // The stream is not closed if Write throws. The exception is swallowed and
-                        // the handle stays open until finalisation, which can cause the
-                        // sharing-violation path on the next call.
-                        fs.Close();
+                        // The stream is closed even when Write throws, so the next call can open
+                        // the file again.
+                        try
+                        {
+                            fs.Write(info, 0, info.Length);
+                        }
+                        finally
+                        {
+                            fs.Close();
+                        }
                         var entry = Debugger.GetSettings().GetDebugEntries()[identity];
                         entry.SetLength(entry.GetLength() + info.Length);
                     }

@@ -14,13 +14,14 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
 
 
         /// <summary>
-        /// Zips a .log file beside itself; returns false on any failure and then purges expired
+        /// Zips a .log file beside itself, returning false on any failure, then purges expired
         /// archives of the same log family.
         /// </summary>
         public static bool Zip45(string inFileName, bool addDateToZipFileName)
         {
             lock (zipLockObject)
             {
+                bool zipped = false;
                 try
                 {
                     string zipFileName = inFileName.Replace(".log", ".zip");
@@ -34,15 +35,14 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
                     {
                         copiedFile.CreateEntryFromFile(inFileName, Path.GetFileName(inFileName));
                     }
-                    return true;
+                    zipped = true;
                 }
                 catch (Exception)
                 {
                 }
-                // Purging runs only on the failure path; a successful zip returns before reaching
-                // this call.
+                // Purging runs whether or not the zip succeeded.
                 ZipFunctions.PurgeDebugFolder(Path.GetDirectoryName(inFileName), Path.GetFileName(inFileName));
-                return false;
+                return zipped;
             }
         }
 
