@@ -12,7 +12,6 @@ using CrmPlatform;
 using Example;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
-using RevertExtractionOnline;
 using Xunit;
 
 namespace RevertExtractionOnline.Tests
