@@ -91,30 +91,30 @@ namespace RevertExtractionOnline
             if (null != this.tracingService)
                 this.tracingService.Trace("starting GetToken - " + inUserName + " password : ********- spurl:" + inSPUrl);
            
-            var crais = string.Empty;
+            var postData = string.Empty;
             if (string.IsNullOrWhiteSpace(inAdfsEnvelope))
             {
-                crais = CreateRequestEnvelope(inUserName, inPassWord, inSPUrl); 
+                postData = CreateRequestEnvelope(inUserName, inPassWord, inSPUrl); 
             }
             else
             {
-                crais = inAdfsEnvelope;
+                postData = inAdfsEnvelope;
             }
             if (null != this.tracingService)
-                this.tracingService.Trace("getToken  data=" + (string.IsNullOrEmpty(inPassWord) ? crais : crais.Replace(SecurityElement.Escape(inPassWord), "********")));
+                this.tracingService.Trace("getToken  data=" + (string.IsNullOrEmpty(inPassWord) ? postData : postData.Replace(SecurityElement.Escape(inPassWord), "********")));
             var request = CreateWebRequest(office365STS, "POST");
         request.ContentType = "application/soap+xml; charset=utf-8";
             if (null != this.tracingService)
-                this.tracingService.Trace("setting content we length" + crais.Length);
+                this.tracingService.Trace("setting content we length" + postData.Length);
             // ContentLength must be the UTF-8 byte count, not the string length. For example, "é"
             // is 1 character but 2 bytes, and a too-small value makes the write fail.
-            request.ContentLength = System.Text.Encoding.UTF8.GetByteCount(crais);
+            request.ContentLength = System.Text.Encoding.UTF8.GetByteCount(postData);
             var token = new MsoCookies();
 
             string strResponse = null;
             if (null != this.tracingService)
                 this.tracingService.Trace("starting encode text");
-            byte[] body = System.Text.Encoding.UTF8.GetBytes(crais);
+            byte[] body = System.Text.Encoding.UTF8.GetBytes(postData);
             if (null != this.tracingService)
                 this.tracingService.Trace("finished encode text");
 
@@ -178,11 +178,11 @@ namespace RevertExtractionOnline
                     var idxbinarySecurityTokenEnd = strResponse.IndexOf("<DesiredEncryptedData");
                     if (null != this.tracingService)
                         this.tracingService.Trace("parsing response - response - slicecut out token");
-                    // crais is reused here and now holds the extracted token, which becomes the
+                    // postData is reused here and now holds the extracted token, which becomes the
                     // body of the sign-in post.
-                    crais = strResponse.Substring(idxbinarySecurityToken, idxbinarySecurityTokenEnd - idxbinarySecurityToken);
+                    postData = strResponse.Substring(idxbinarySecurityToken, idxbinarySecurityTokenEnd - idxbinarySecurityToken);
                     if (null != this.tracingService)
-                        this.tracingService.Trace("parsing response - response - token length=" + crais.Length);
+                        this.tracingService.Trace("parsing response - response - token length=" + postData.Length);
                     
                 }
             }
@@ -192,10 +192,10 @@ namespace RevertExtractionOnline
             // The token is posted to the site's form sign-in page. This request has a new, empty
             // cookie container.
             request = CreateWebRequest(inSPUrl + "/_forms/default.aspx?wa=wsignin1.0", "POST");
-            request.ContentLength = System.Text.Encoding.UTF8.GetByteCount(crais);
+            request.ContentLength = System.Text.Encoding.UTF8.GetByteCount(postData);
             if (null != this.tracingService)
                 this.tracingService.Trace("ending response - strarting 2 encoding text");
-            body = System.Text.Encoding.UTF8.GetBytes(crais);
+            body = System.Text.Encoding.UTF8.GetBytes(postData);
             if (null != this.tracingService)
                 this.tracingService.Trace("ending response - finished2 encoding text");
 

@@ -43,7 +43,7 @@ namespace RevertExtractionOnline
 
                     IWorkflowContext context = executionContext.GetExtension<IWorkflowContext>();
                     IOrganizationServiceFactory serviceFactory = executionContext.GetExtension<IOrganizationServiceFactory>();
-                    IOrganizationService service = serviceFactory.CreateOrganizationService((Guid?)context.UserId);
+                    IOrganizationService service = serviceFactory.CreateOrganizationService(context.UserId);
                     pd = new PluginData(service);
                     pd.ExecutionContext = executionContext;
                     pd.ActiveWorkflowInstance = this;
@@ -164,7 +164,7 @@ namespace RevertExtractionOnline
 
                 foreach (Entity conf in ecConfigurations.Entities)
                 {
-                    var name = null as string;
+                    string name = null;
 
                     try
                     {
@@ -197,11 +197,9 @@ namespace RevertExtractionOnline
                     trace.Trace("Retrieving Configuration for Document Extractions");
 
 
-                    string optionset = spPass;
-
-                    if (!string.IsNullOrEmpty(optionset))
+                    if (!string.IsNullOrEmpty(spPass))
                     {
-                        var config = Convert.FromBase64String(new string(optionset.Reverse().ToArray()));
+                        var config = Convert.FromBase64String(new string(spPass.Reverse().ToArray()));
                         string newString = System.Text.Encoding.UTF8.GetString(config);
 
                         string[] settingstuple = newString.Split("|".ToArray(), StringSplitOptions.RemoveEmptyEntries);
@@ -231,18 +229,18 @@ namespace RevertExtractionOnline
 		        if (settings.ContainsKey("spPassword"))
 			        spPassword = settings["spPassword"];
 		
-		        string path = string.Empty;
+		        string password = string.Empty;
                 if (!string.IsNullOrEmpty(spPassword))
                 {
                     try
                     {
                         byte[] base64Bytes = Convert.FromBase64String(spPassword);
-                        path = new UnicodeEncoding().GetString(base64Bytes);
+                        password = new UnicodeEncoding().GetString(base64Bytes);
                         trace.Trace("Path to store documents locally converted");
                     }
                     catch
                     {
-                        path = spPassword;
+                        password = spPassword;
                     }
                 }
 
@@ -252,7 +250,7 @@ namespace RevertExtractionOnline
                 try
                 {
                     trace.Trace("User: " + spUserName);
-                    trace.Trace("Password set: " + !string.IsNullOrEmpty(path));
+                    trace.Trace("Password set: " + !string.IsNullOrEmpty(password));
                     trace.Trace("MSO Url: " + new Uri(credentialsstring).GetLeftPart(UriPartial.Authority));
                     trace.Trace("MSO Site: " + spSite);
                 }
@@ -263,23 +261,23 @@ namespace RevertExtractionOnline
                 if (string.IsNullOrEmpty(Path))
                     return;
 
-				MemoryStream clean = null;
+				MemoryStream documentStream = null;
 				if (Path.ToLower().StartsWith("http"))
 				{
-					clean = DownloadMSOSharePointDocument(Path, spURL, trace);
+					documentStream = DownloadMSOSharePointDocument(Path, spURL, trace);
 					Path = Path.Substring(7).Trim(new char[] {'/', '\r', '\n'});
 				}
 				else
 				{
 					try
 					{					
-						MsoCookies cookies = MADFS.GetToken(spUserName, path, new Uri(credentialsstring).GetLeftPart(UriPartial.Authority), spSite);
+						MsoCookies cookies = MADFS.GetToken(spUserName, password, new Uri(credentialsstring).GetLeftPart(UriPartial.Authority), spSite);
 						
 						Path = Path.Replace("sv:", string.Empty);
 						Path = Path.Replace("ov:", string.Empty);
 						
 						trace.Trace("We will now replace" + Path);
-						clean = MADFS.GetFile(Path, cookies);
+						documentStream = MADFS.GetFile(Path, cookies);
 					}
 					catch
 					{
@@ -292,7 +290,7 @@ namespace RevertExtractionOnline
 
                             HttpWebRequest webRequest = WebRequest.Create(Path) as HttpWebRequest;
 							webRequest.Method = "GET";
-							webRequest.Credentials = new NetworkCredential(spUserName, path);
+							webRequest.Credentials = new NetworkCredential(spUserName, password);
 							webRequest.UserAgent = "(get)";
 
 							using (WebResponse serverResponse = webRequest.GetResponse())
@@ -309,7 +307,7 @@ namespace RevertExtractionOnline
 							trace.Trace("File has been retrieved (" + serverResponse.ContentLength + " bytes).");
 							receiveStream.Close();
 							memoryStream.Seek(0, SeekOrigin.Begin);
-							clean = memoryStream;
+							documentStream = memoryStream;
 							}
 							
 						}
@@ -320,20 +318,20 @@ namespace RevertExtractionOnline
 					}
 				}
                 				
-                if (clean != null)
+                if (documentStream != null)
                 {
-				    trace.Trace("Before if" + clean.Position + " - " + clean.Length);
+				    trace.Trace("Before if" + documentStream.Position + " - " + documentStream.Length);
 				
-				    if (clean.CanSeek)
-					    clean.Seek(0, SeekOrigin.Begin);
+				    if (documentStream.CanSeek)
+					    documentStream.Seek(0, SeekOrigin.Begin);
 				
-				    trace.Trace("After if" + clean.Position + " - " + clean.Length);
+				    trace.Trace("After if" + documentStream.Position + " - " + documentStream.Length);
 
                     Entity ent = pd.Service.Retrieve("annotation", annotationID, new ColumnSet("documentbody", "filename", "alvoria_backedupexternally", "email"));
 
                     if (ent != null)
                     {
-                        ent.Attributes["documentbody"] = System.Convert.ToBase64String(clean.ToArray());
+                        ent.Attributes["documentbody"] = System.Convert.ToBase64String(documentStream.ToArray());
                         ent.Attributes["filename"] = ent.Attributes["filename"].ToString().Substring(0, ent.Attributes["filename"].ToString().Length-7);
                         trace.Trace("File restored under name as: " + ent.Attributes["filename"]);
                         ent.Attributes["alvoria_backedupexternally"] = "false";
@@ -346,10 +344,10 @@ namespace RevertExtractionOnline
                     trace.Trace("The extract is not needed any longer.");
                 }
             }
-            catch (Exception twa)
+            catch (Exception ex)
             {
-                trace.Trace(twa.ToString());
-                Exception subexp = twa.InnerException;
+                trace.Trace(ex.ToString());
+                Exception subexp = ex.InnerException;
                 while (subexp != null)
                 {
                     trace.Trace(subexp.ToString());
