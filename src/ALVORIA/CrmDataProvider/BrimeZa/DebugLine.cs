@@ -57,7 +57,7 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
             }
             set { m_Tag = value; }
         }
-        static internal DebugLine CreateLine(Debugger.eMsgType msgType, string debuggerInstanceID, string methodInstanceID,
+        static internal DebugLine CreateLine(Debugger.eMsgType msgType, string indentLevel, string methodInstanceID,
             string methodName, string callingAssembly, object tag)
         {
             DebugLine dl = new DebugLine();

@@ -45,27 +45,27 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
             add
             {
                 WriteLogLineExtension comparand = m_OnStaticWriteLogLineExtension;
-                WriteLogLineExtension handler2;
+                WriteLogLineExtension previous;
                 do
                 {
-                    handler2 = comparand;
-                    WriteLogLineExtension handler4 = (WriteLogLineExtension)Delegate.Combine(handler2, value);
-                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogLineExtension>(ref m_OnStaticWriteLogLineExtension, handler4, handler2);
+                    previous = comparand;
+                    WriteLogLineExtension updated = (WriteLogLineExtension)Delegate.Combine(previous, value);
+                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogLineExtension>(ref m_OnStaticWriteLogLineExtension, updated, previous);
                 }
-                while ((object)comparand != (object)handler2);
+                while ((object)comparand != (object)previous);
             }
             remove
             {
                 WriteLogLineExtension comparand = m_OnStaticWriteLogLineExtension;
-                WriteLogLineExtension handler2;
+                WriteLogLineExtension previous;
                 do
                 {
-                    handler2 = comparand;
-                    WriteLogLineExtension handler4 = (WriteLogLineExtension)Delegate.Remove(handler2, value);
+                    previous = comparand;
+                    WriteLogLineExtension updated = (WriteLogLineExtension)Delegate.Remove(previous, value);
 
-                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogLineExtension>(ref m_OnStaticWriteLogLineExtension, handler4, handler2);
+                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogLineExtension>(ref m_OnStaticWriteLogLineExtension, updated, previous);
                 }
-                while ((object)comparand != (object)handler2);
+                while ((object)comparand != (object)previous);
             }
 
         }
@@ -78,27 +78,27 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
             add
             {
                 WriteLogLine comparand = m_OnStaticWriteLogLine;
-                WriteLogLine handler2;
+                WriteLogLine previous;
                 do
                 {
-                    handler2 = comparand;
-                    WriteLogLine handler4 = (WriteLogLine)Delegate.Combine(handler2, value);
-                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogLine>(ref m_OnStaticWriteLogLine, handler4, handler2);
+                    previous = comparand;
+                    WriteLogLine updated = (WriteLogLine)Delegate.Combine(previous, value);
+                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogLine>(ref m_OnStaticWriteLogLine, updated, previous);
                 }
-                while ((object)comparand != (object)handler2);
+                while ((object)comparand != (object)previous);
             }
             remove
             {
                 WriteLogLine comparand = m_OnStaticWriteLogLine;
-                WriteLogLine handler2;
+                WriteLogLine previous;
                 do
                 {
-                    handler2 = comparand;
-                    WriteLogLine handler4 = (WriteLogLine)Delegate.Remove(handler2, value);
+                    previous = comparand;
+                    WriteLogLine updated = (WriteLogLine)Delegate.Remove(previous, value);
 
-                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogLine>(ref m_OnStaticWriteLogLine, handler4, handler2);
+                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogLine>(ref m_OnStaticWriteLogLine, updated, previous);
                 }
-                while ((object)comparand != (object)handler2);
+                while ((object)comparand != (object)previous);
             }
 
         }
@@ -107,27 +107,27 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
             add
             {
                 WriteLogLineSource comparand = m_OnStaticWriteLogLineSource;
-                WriteLogLineSource handler2;
+                WriteLogLineSource previous;
                 do
                 {
-                    handler2 = comparand;
-                    WriteLogLineSource handler4 = (WriteLogLineSource)Delegate.Combine(handler2, value);
-                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogLineSource>(ref m_OnStaticWriteLogLineSource, handler4, handler2);
+                    previous = comparand;
+                    WriteLogLineSource updated = (WriteLogLineSource)Delegate.Combine(previous, value);
+                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogLineSource>(ref m_OnStaticWriteLogLineSource, updated, previous);
                 }
-                while ((object)comparand != (object)handler2);
+                while ((object)comparand != (object)previous);
             }
             remove
             {
                 WriteLogLineSource comparand = m_OnStaticWriteLogLineSource;
-                WriteLogLineSource handler2;
+                WriteLogLineSource previous;
                 do
                 {
-                    handler2 = comparand;
-                    WriteLogLineSource handler4 = (WriteLogLineSource)Delegate.Remove(handler2, value);
+                    previous = comparand;
+                    WriteLogLineSource updated = (WriteLogLineSource)Delegate.Remove(previous, value);
 
-                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogLineSource>(ref m_OnStaticWriteLogLineSource, handler4, handler2);
+                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogLineSource>(ref m_OnStaticWriteLogLineSource, updated, previous);
                 }
-                while ((object)comparand != (object)handler2);
+                while ((object)comparand != (object)previous);
             }
 
         }
@@ -137,27 +137,27 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
             add
             {
                 WriteLogObjectExtension comparand = m_OnStaticWriteLogObjectExtension;
-                WriteLogObjectExtension handler2;
+                WriteLogObjectExtension previous;
                 do
                 {
-                    handler2 = comparand;
-                    WriteLogObjectExtension handler4 = (WriteLogObjectExtension)Delegate.Combine(handler2, value);
-                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogObjectExtension>(ref m_OnStaticWriteLogObjectExtension, handler4, handler2);
+                    previous = comparand;
+                    WriteLogObjectExtension updated = (WriteLogObjectExtension)Delegate.Combine(previous, value);
+                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogObjectExtension>(ref m_OnStaticWriteLogObjectExtension, updated, previous);
                 }
-                while ((object)comparand != (object)handler2);
+                while ((object)comparand != (object)previous);
             }
             remove
             {
                 WriteLogObjectExtension comparand = m_OnStaticWriteLogObjectExtension;
-                WriteLogObjectExtension handler2;
+                WriteLogObjectExtension previous;
                 do
                 {
-                    handler2 = comparand;
-                    WriteLogObjectExtension handler4 = (WriteLogObjectExtension)Delegate.Remove(handler2, value);
+                    previous = comparand;
+                    WriteLogObjectExtension updated = (WriteLogObjectExtension)Delegate.Remove(previous, value);
 
-                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogObjectExtension>(ref m_OnStaticWriteLogObjectExtension, handler4, handler2);
+                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogObjectExtension>(ref m_OnStaticWriteLogObjectExtension, updated, previous);
                 }
-                while ((object)comparand != (object)handler2);
+                while ((object)comparand != (object)previous);
             }
         }
 
@@ -166,27 +166,27 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
             add
             {
                 WriteLogObject comparand = m_OnStaticWriteLogObject;
-                WriteLogObject handler2;
+                WriteLogObject previous;
                 do
                 {
-                    handler2 = comparand;
-                    WriteLogObject handler4 = (WriteLogObject)Delegate.Combine(handler2, value);
-                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogObject>(ref m_OnStaticWriteLogObject, handler4, handler2);
+                    previous = comparand;
+                    WriteLogObject updated = (WriteLogObject)Delegate.Combine(previous, value);
+                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogObject>(ref m_OnStaticWriteLogObject, updated, previous);
                 }
-                while ((object)comparand != (object)handler2);
+                while ((object)comparand != (object)previous);
             }
             remove
             {
                 WriteLogObject comparand = m_OnStaticWriteLogObject;
-                WriteLogObject handler2;
+                WriteLogObject previous;
                 do
                 {
-                    handler2 = comparand;
-                    WriteLogObject handler4 = (WriteLogObject)Delegate.Remove(handler2, value);
+                    previous = comparand;
+                    WriteLogObject updated = (WriteLogObject)Delegate.Remove(previous, value);
 
-                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogObject>(ref m_OnStaticWriteLogObject, handler4, handler2);
+                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogObject>(ref m_OnStaticWriteLogObject, updated, previous);
                 }
-                while ((object)comparand != (object)handler2);
+                while ((object)comparand != (object)previous);
             }
         }
 
@@ -199,27 +199,27 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
             add
             {
                 WriteLogObject comparand = m_OnLogObjectCollectorEvent;
-                WriteLogObject handler2;
+                WriteLogObject previous;
                 do
                 {
-                    handler2 = comparand;
-                    WriteLogObject handler4 = (WriteLogObject)Delegate.Combine(handler2, value);
-                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogObject>(ref m_OnLogObjectCollectorEvent, handler4, handler2);
+                    previous = comparand;
+                    WriteLogObject updated = (WriteLogObject)Delegate.Combine(previous, value);
+                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogObject>(ref m_OnLogObjectCollectorEvent, updated, previous);
                 }
-                while ((object)comparand != (object)handler2);
+                while ((object)comparand != (object)previous);
             }
             remove
             {
                 WriteLogObject comparand = m_OnLogObjectCollectorEvent;
-                WriteLogObject handler2;
+                WriteLogObject previous;
                 do
                 {
-                    handler2 = comparand;
-                    WriteLogObject handler4 = (WriteLogObject)Delegate.Remove(handler2, value);
+                    previous = comparand;
+                    WriteLogObject updated = (WriteLogObject)Delegate.Remove(previous, value);
 
-                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogObject>(ref m_OnLogObjectCollectorEvent, handler4, handler2);
+                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogObject>(ref m_OnLogObjectCollectorEvent, updated, previous);
                 }
-                while ((object)comparand != (object)handler2);
+                while ((object)comparand != (object)previous);
             }
         }
 
@@ -228,27 +228,27 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
             add
             {
                 WriteLogObjectExtension comparand = m_OnLogObjectExtensionCollectorEvent;
-                WriteLogObjectExtension handler2;
+                WriteLogObjectExtension previous;
                 do
                 {
-                    handler2 = comparand;
-                    WriteLogObjectExtension handler4 = (WriteLogObjectExtension)Delegate.Combine(handler2, value);
-                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogObjectExtension>(ref m_OnLogObjectExtensionCollectorEvent, handler4, handler2);
+                    previous = comparand;
+                    WriteLogObjectExtension updated = (WriteLogObjectExtension)Delegate.Combine(previous, value);
+                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogObjectExtension>(ref m_OnLogObjectExtensionCollectorEvent, updated, previous);
                 }
-                while ((object)comparand != (object)handler2);
+                while ((object)comparand != (object)previous);
             }
             remove
             {
                 WriteLogObjectExtension comparand = m_OnLogObjectExtensionCollectorEvent;
-                WriteLogObjectExtension handler2;
+                WriteLogObjectExtension previous;
                 do
                 {
-                    handler2 = comparand;
-                    WriteLogObjectExtension handler4 = (WriteLogObjectExtension)Delegate.Remove(handler2, value);
+                    previous = comparand;
+                    WriteLogObjectExtension updated = (WriteLogObjectExtension)Delegate.Remove(previous, value);
 
-                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogObjectExtension>(ref m_OnLogObjectExtensionCollectorEvent, handler4, handler2);
+                    comparand = System.Threading.Interlocked.CompareExchange<WriteLogObjectExtension>(ref m_OnLogObjectExtensionCollectorEvent, updated, previous);
                 }
-                while ((object)comparand != (object)handler2);
+                while ((object)comparand != (object)previous);
             }
         }
 
@@ -961,9 +961,9 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
         {
             return ZipFunctions.ZipLogFile(ofFile);
         }
-        internal static bool ZipLogFile(string ofFile, bool bla)
+        internal static bool ZipLogFile(string ofFile, bool addDateToZipFileName)
         {
-            return ZipFunctions.ZipLogFile(ofFile, bla);
+            return ZipFunctions.ZipLogFile(ofFile, addDateToZipFileName);
         }
 
         #region ENUMS

@@ -283,18 +283,18 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
             string dbg_message;
             const int standardLevel = 3;
             var ind = standardLevel;
-            System.Reflection.MethodBase method_base_var = null;
+            System.Reflection.MethodBase method = null;
             StackTrace dbgStack = null;
 
             var header_message = string.Empty;
             if (string.IsNullOrEmpty(inMethodName) || Debugger.FullStackTrace)
             {
                 dbgStack = new StackTrace();
-                method_base_var = dbgStack.GetFrame(ind).GetMethod();
-                var nameBasic = method_base_var.Name;
+                method = dbgStack.GetFrame(ind).GetMethod();
+                var nameBasic = method.Name;
 
                 var extraName = string.Empty;
-                var ma = method_base_var.GetCustomAttributes(typeof(MethodName), false);
+                var ma = method.GetCustomAttributes(typeof(MethodName), false);
                 if (ma.Length > 0)
                 {
                     try
@@ -335,9 +335,9 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
                 dbg_message = string.Empty;
                 for (var i = ind; i < last_level; i++)
                 {
-                    method_base_var = dbgStack.GetFrame(i).GetMethod();
-                    dbg_message = dbg_message + "<-" + method_base_var.Name;
-                    pi = method_base_var.GetParameters();
+                    method = dbgStack.GetFrame(i).GetMethod();
+                    dbg_message = dbg_message + "<-" + method.Name;
+                    pi = method.GetParameters();
                     dbg_message += "(";
                     foreach (var t in pi)
                     {
@@ -686,12 +686,10 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
         {
             try
             {
-                string dbg_message1;
-
                 // The text form is taken before LegacyColumnInvokes is set below, so text
                 // listeners get a line without that column while object listeners get the updated
                 // DebugLine.
-                dbg_message1 = inLine.ToString();
+                string lineText = inLine.ToString();
 
 
                 // A request ID from the extension data takes precedence over the parent tag. The
@@ -713,16 +711,16 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
                 {
                     if (_eventOnWriteLogLine != null)
                     {
-                        _eventOnWriteLogLine(ref dbg_message1);
+                        _eventOnWriteLogLine(ref lineText);
                     }
                     if (_eventOnWriteLogLineSource != null)
                     {
-                        _eventOnWriteLogLineSource(ref dbg_message1, parent.SourceParameters);
+                        _eventOnWriteLogLineSource(ref lineText, parent.SourceParameters);
                     }
 
                     if (_eventOnWriteLogLineExtension != null && parent != null)
                     {
-                        _eventOnWriteLogLineExtension(ref dbg_message1, parent.DebugExtensionData);
+                        _eventOnWriteLogLineExtension(ref lineText, parent.DebugExtensionData);
                     }
                 }
 
@@ -799,17 +797,15 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
                             // GetFiles is looked up by reflection with the (string, SearchOption)
                             // overload. If the lookup returns null, the cleanup is skipped instead
                             // of failing.
-                            var mio = di.GetType().GetMethod("GetFiles", new Type[] { typeof(string), typeof(SearchOption) });
+                            var getFilesMethod = di.GetType().GetMethod("GetFiles", new Type[] { typeof(string), typeof(SearchOption) });
 
-                            if (mio != null)
+                            if (getFilesMethod != null)
                             {
-                                var mi2 = mio;
-                                var di2 = di;
                                 object[] parameters = { "*." + Debugger.Extension, SearchOption.TopDirectoryOnly };
-                                foreach (FileInfo filesFound in (FileInfo[])mi2.Invoke(di2, parameters))
+                                foreach (FileInfo filesFound in (FileInfo[])getFilesMethod.Invoke(di, parameters))
                                 {
                                     if (
-                                        (!filesFound.Name.ToLower().Contains("stats".ToLower()) && filesFound.Name.StartsWith(rootName) &&
+                                        (!filesFound.Name.ToLower().Contains("stats") && filesFound.Name.StartsWith(rootName) &&
                                         Debugger.ZipLogFile(filesFound.FullName)))
 
                                     {
@@ -863,11 +859,10 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
                             {
                                 DateTime cycle = DateTime.Now;
 
-                                var fromFiFn = new FileInfo(Debugger.GetSettings().GetDebugEntries()[identity].GetFileName());
-                                var tooFiFn = new FileInfo(filename);
+                                var fromFile = new FileInfo(Debugger.GetSettings().GetDebugEntries()[identity].GetFileName());
+                                var toFile = new FileInfo(filename);
 
-                                var tmpdbgfilename = string.Empty;
-                                tmpdbgfilename = Path.Combine(fromFiFn.DirectoryName, tooFiFn.Name.Replace("." + Debugger.Extension, "_" + parent.UserIdentity + "_" +
+                                var tmpdbgfilename = Path.Combine(fromFile.DirectoryName, toFile.Name.Replace("." + Debugger.Extension, "_" + parent.UserIdentity + "_" +
                                       DateTime.Now.ToString("hhmmss") + "." + Debugger.Extension));
                                 // The entry is repointed to a freshly stamped name and reset to
                                 // zero before the old file is archived. New lines therefore go to
@@ -878,11 +873,11 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
                                 // The old file is deleted only after a successful archive. A
                                 // failed delete is ignored, so the archived file can be left
                                 // beside its archive.
-                                if (Debugger.ZipLogFile(fromFiFn.FullName))
+                                if (Debugger.ZipLogFile(fromFile.FullName))
                                 {
                                     try
                                     {
-                                        File.Delete(fromFiFn.FullName);
+                                        File.Delete(fromFile.FullName);
                                     }
                                     catch
                                     {
@@ -908,7 +903,7 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
                                     // The text is rebuilt here so the file gets the prefixed
                                     // message. Event listeners already received the unprefixed
                                     // text above.
-                                    dbg_message1 = inLine.ToString();
+                                    lineText = inLine.ToString();
                                 }
 
 
@@ -944,19 +939,16 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
                             }
                             catch (IOException ioe)
                             {
-                                var ecode = 0;
-                                ecode = ioe.HResult;
                                 // This HResult is the sharing-violation code returned when another
                                 // process holds the file open. The line is then appended to a
                                 // fresh stamped name instead. The entry still points at the locked
                                 // file, so the next line tries that file again, while the length
                                 // below is still added to the entry.
-                                if (ecode == -2147024864)
+                                if (ioe.HResult == -2147024864)
                                 {
-                                    var fromFiFn = new FileInfo(Debugger.GetSettings().GetDebugEntries()[identity].GetFileName());
-                                    var tooFiFn = new FileInfo(filename);
-                                    var tmpdbgfilename = string.Empty;
-                                    tmpdbgfilename = Path.Combine(fromFiFn.DirectoryName, tooFiFn.Name.Replace("." + Debugger.Extension, "_" + parent.UserIdentity + "_" +
+                                    var fromFile = new FileInfo(Debugger.GetSettings().GetDebugEntries()[identity].GetFileName());
+                                    var toFile = new FileInfo(filename);
+                                    var tmpdbgfilename = Path.Combine(fromFile.DirectoryName, toFile.Name.Replace("." + Debugger.Extension, "_" + parent.UserIdentity + "_" +
                                             DateTime.Now.ToString("hhmmss") + "." + Debugger.Extension));
 
                                     fs = new FileStream(tmpdbgfilename, System.IO.FileMode.Append);
@@ -972,7 +964,7 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
                         // Each line starts with CRLF, so a new file begins with an empty line.
                         // UTF8Encoding(true) only controls the preamble, and GetBytes never emits
                         // a BOM, so no byte-order mark is written.
-                        var info = new UTF8Encoding(true).GetBytes("\r\n" + dbg_message1);
+                        var info = new UTF8Encoding(true).GetBytes("\r\n" + lineText);
                         // The stream is closed even when Write throws, so the next call can open
                         // the file again.
                         try

@@ -52,30 +52,30 @@ namespace ALVORIA.CrmDataProvider.BrimeZa
             {
                 if (Directory.Exists(inFolderName))
                 {
-                    string text = Path.GetFileNameWithoutExtension(inFileName);
-                    int num;
+                    string baseName = Path.GetFileNameWithoutExtension(inFileName);
+                    int lastIndex;
                     // Trims trailing digits, '_' and '-' to find the base name, e.g.
                     // "ServiceDebug-2024_01" becomes "ServiceDebug".
-                    for (num = text.Length - 1; char.IsNumber(text[num]) || (text[num] == '_' || text[num] == '-'); num--)
+                    for (lastIndex = baseName.Length - 1; char.IsNumber(baseName[lastIndex]) || (baseName[lastIndex] == '_' || baseName[lastIndex] == '-'); lastIndex--)
                     {
                     }
-                    if (num < text.Length)
+                    if (lastIndex < baseName.Length)
                     {
-                        text = text.Substring(0, num + 1);
+                        baseName = baseName.Substring(0, lastIndex + 1);
                     }
                     // Base names under 10 characters are skipped so a short prefix cannot match
                     // and delete unrelated archives.
-                    if (text.Length < 10)
+                    if (baseName.Length < 10)
                     {
                         return;
                     }
-                    string[] files = Directory.GetFiles(inFolderName, text + "*.zip", Debugger.DeleteOldZipFilesSearchOption);
+                    string[] files = Directory.GetFiles(inFolderName, baseName + "*.zip", Debugger.DeleteOldZipFilesSearchOption);
                     foreach (string filename in files)
                     {
                         FileInfo fileInfo = new FileInfo(filename);
                         // Math.Abs makes a negative age setting act like the positive one; files
                         // created earlier than now minus that many days are deleted.
-                        if (fileInfo.CreationTimeUtc < DateTime.Now.ToUniversalTime().AddDays((double)(Math.Abs(Debugger.MaximumZipFileAgeInDays) * -1)))
+                        if (fileInfo.CreationTimeUtc < DateTime.Now.ToUniversalTime().AddDays(Math.Abs(Debugger.MaximumZipFileAgeInDays) * -1))
                         {
                             try
                             {
