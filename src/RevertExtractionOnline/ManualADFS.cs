@@ -167,12 +167,13 @@ namespace RevertExtractionOnline
                     if (null != this.tracingService)
                         this.tracingService.Trace("parsing response - response length = " + strResponse.Length);
 
-                    // The token starts right after the 40-character opening tag of the binary
-                    // security token; a response without that tag has no token.
-                    var idxbinarySecurityToken = strResponse.IndexOf("<wsse:BinarySecurityToken Id=\"Compact0\">");
+                    // The token starts right after the opening tag of the binary security token;
+                    // a response without that tag has no token.
+                    const string binarySecurityTokenTag = "<wsse:BinarySecurityToken Id=\"Compact0\">";
+                    var idxbinarySecurityToken = strResponse.IndexOf(binarySecurityTokenTag);
                     if (idxbinarySecurityToken < 0)
                         throw new InvalidOperationException("The sign-in response holds no binary security token.");
-                    idxbinarySecurityToken += 40;
+                    idxbinarySecurityToken += binarySecurityTokenTag.Length;
                     // If the end marker is missing this is -1, the length below is negative, and
                     // Substring throws ArgumentOutOfRangeException.
                     var idxbinarySecurityTokenEnd = strResponse.IndexOf("<DesiredEncryptedData");
